@@ -1,0 +1,52 @@
+using System;
+
+namespace ALBETO.MK.Device.Usb
+{
+    /// <summary>
+    /// UASBデバイスのサブクラス
+    /// ※Xamariaプロジェクトから参照できるように、publicとしてしています
+    /// </summary>
+    [Serializable]
+    public class UsbDevice : IDevice
+    {
+        /// <summary>
+        /// デバイス名
+        /// </summary>
+        protected string name;
+        /// <summary>
+        /// デバイスアドレス
+        /// </summary>
+        protected string address;
+
+        /// <summary>
+        /// コンストラクタ
+        /// </summary>
+        /// <param name="name">デバイス名</param>
+        /// <param name="address">デバイスアドレス</param>
+        public UsbDevice(string name, string address)
+        {
+            // Either value may be null. DeviceControl matches devices by Address, so it serves as
+            // the identity.
+            Name = name;
+            Address = address;
+        }
+
+        /// <summary>
+        /// デバイス名
+        /// </summary>
+        public string Name
+        {
+            get => name;
+            set => name = value;
+        }
+
+        /// <summary>
+        /// デバイスアドレス
+        /// </summary>
+        public string Address
+        {
+            get => address;
+            set => address = value;
+        }
+    }
+}
