@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization;
 
@@ -9,6 +11,11 @@ namespace ALBETO.MK.Utils
     /// <typeparam name="T"></typeparam>
     public static class Serializer<T> where T : class
     {
+        /// <summary>
+        /// T以外に格納されている型（DataContractSerializerはこれ以外の型を知らない）
+        /// </summary>
+        public static IEnumerable<Type> KnownTypes { get; set; } = Type.EmptyTypes;
+
         /// <summary>
         /// ファイルにシリアライズを行う
         /// </summary>
@@ -46,8 +53,9 @@ namespace ALBETO.MK.Utils
         public static void SerializeToStream(T t, Stream stream)
         {
             // DataContractSerializer writes public read/write properties of types without
-            // [DataContract], and honours [Serializable] fields on types that carry it.
-            var serializer = new DataContractSerializer(typeof(T));
+            // [DataContract], and honours [Serializable] fields on types that carry it. Values
+            // whose type is not T itself must be among KnownTypes.
+            var serializer = new DataContractSerializer(typeof(T), KnownTypes);
             serializer.WriteObject(stream, t);
         }
 
@@ -58,7 +66,7 @@ namespace ALBETO.MK.Utils
         /// <returns></returns>
         public static T DeserializeFromStream(Stream stream)
         {
-            var serializer = new DataContractSerializer(typeof(T));
+            var serializer = new DataContractSerializer(typeof(T), KnownTypes);
             // The "as" cast returns null if the stored root is not a T, rather than throwing.
             return serializer.ReadObject(stream) as T;
         }

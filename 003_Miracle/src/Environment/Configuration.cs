@@ -50,6 +50,19 @@ namespace Miracle.Environment
 
         private Configuration() { }
 
+        /// <summary>
+        /// The types of the values stored in the settings, which the serializer must know.
+        /// </summary>
+        static Configuration()
+        {
+            Serializer.KnownTypes = new[]
+            {
+                typeof(ALBETO.MK.Device.Bluetooth.BtDevice), typeof(ALBETO.MK.Device.DeviceInfo),
+                typeof(Models.BtDevice), typeof(Models.DeviceInfo),
+                typeof(List<ALBETO.MK.Device.IDevice>), typeof(Dictionary<string, object>),
+            };
+        }
+
         #endregion
 
 

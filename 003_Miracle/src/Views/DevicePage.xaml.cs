@@ -8,6 +8,7 @@ using ALBETO.MK.Device.Bluetooth;
 using ALBETO.MK.Device.Usb;
 using ALBETO.MK.Utils;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 
 namespace Miracle.Views
 {

@@ -1,6 +1,4 @@
 using System;
-using ALBETO.MK.Error;
-using ALBETO.MK.Utility;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -6,8 +6,6 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using Miracle.Classes;
-
 namespace Miracle.Views.Control
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]
