@@ -31,7 +31,7 @@ namespace Android.Hardware.Usb
         public const string ActionUsbDeviceDetached = "android.hardware.usb.action.USB_DEVICE_DETACHED";
         public const string ExtraDevice = "device";
 
-        internal static readonly List<UsbDevice> Attached = new List<UsbDevice>();
+        public static readonly List<UsbDevice> Attached = new List<UsbDevice>();
 
         public IDictionary<string, UsbDevice> DeviceList => Attached.ToList().ToDictionary(d => d.DeviceName);
 

@@ -1,0 +1,9 @@
+namespace ALBETO.MK.Device.Bluetooth
+{
+    /// <summary>
+    /// Bluetooth（クラシック）のドライバ
+    /// </summary>
+    public interface IBluetooth : IDeviceDriver
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace ALBETO.MK.Device.Bluetooth.LE
+{
+    /// <summary>
+    /// Bluetooth LEのドライバ
+    /// </summary>
+    public interface IBluetoothLE : IDeviceDriver
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace ALBETO.MK.Device.Usb
+{
+    /// <summary>
+    /// USBシリアルのドライバ
+    /// </summary>
+    public interface IUsbSerial : IDeviceDriver
+    {
+    }
+}

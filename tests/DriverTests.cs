@@ -1,0 +1,123 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using ALBETO.MK.Device;
+using ALBETO.MK.Droid.Activity;
+using ALBETO.MK.Droid.Device;
+using Miracle.Environment;
+using Miracle.Utils;
+using StandIn;
+using Xunit;
+using static Tests.PhoneCollection;
+
+namespace Tests
+{
+    /// <summary>
+    /// 001's DeviceDriverDroid under DeviceControl, joined as DevicePage joins them, on an
+    /// activity that BaseActivity's OnCreate has initialised.
+    /// </summary>
+    [Collection("Phone")]
+    public class DriverTests : IDisposable
+    {
+        private readonly DeviceControl control;
+
+        public DriverTests()
+        {
+            FreshPhone();
+            Phone.Launch(typeof(BaseActivity));
+            control = new DeviceControl(new DeviceDriverDroid(), MachineID.Instance, MainThreadInvoker.Invoker, new DeviceNameFilter()) { ReadDeviceInfoFlag = true };
+        }
+
+        public void Dispose()
+        {
+            control.Free();
+            Phone.Close();
+        }
+
+        private async Task<DeviceEventArgs> Connect(IDevice device)
+        {
+            DeviceEventArgs connected = null;
+            control.DeviceConnected += (s, e) => connected = e;
+            control.SelectedDevice = device;
+            await control.ConnectAsync();
+            Assert.True(control.IsConnected);
+            return connected;
+        }
+
+        [Fact]
+        public async Task ClassicScannerIsListedConnectsReadsAndDisconnects()
+        {
+            var scanner = new Scanner("MR0001", "00:11:22:33:44:55", "25", "SN0001", "7.87") { IsPaired = true };
+            Phone.Devices.Add(scanner);
+            Phone.Devices.Add(new Scanner("Headset", "00:00:00:00:00:01") { IsPaired = true });
+
+            control.LoadBondedDevices();
+            Assert.Equal("Miracle-0001", Assert.Single(control.Devices).Name);
+
+            var connected = await Connect(control.Devices[0]);
+            Assert.Equal(("25", "SN0001", "7.87"), (connected.DeviceInfo.MachineID, connected.DeviceInfo.SerialNumber, connected.DeviceInfo.FirmWareVersion));
+
+            string read = null;
+            control.ReadCallback += value => read = value;
+            scanner.Send("!ST1;");
+            Eventually(() => read == "!ST1;");
+
+            var disconnected = false;
+            control.DeviceDisConnected += (s, e) => disconnected = true;
+            await control.DisConnectAsync();
+            Eventually(() => disconnected && !scanner.IsLinked);
+        }
+
+        [Fact]
+        public async Task LeScannerFoundByDiscoveryConnectsThroughGattAndIsKept()
+        {
+            var scanner = new Scanner("MR0002", "00:11:22:33:44:66", "5", "SN0002", "1.2") { IsLe = true };
+            Phone.Devices.Add(scanner);
+            Phone.LocationOn = false;
+
+            IDevice found = null;
+            control.BluetoothDeviceFound += device => found = device;
+            control.StartDiscovery();
+            Eventually(() => Phone.Dialogs.Count == 1);
+            Phone.Dialogs[0].Answer("Allow");
+            Eventually(() => Phone.Dialogs.Count == 1);
+            Phone.Dialogs[0].Answer("OK");
+            Eventually(() => found != null);
+
+            var connected = await Connect(found);
+            Assert.Equal("1.2", connected.DeviceInfo.FirmWareVersion);
+            Assert.Contains("!QY;", scanner.Received);
+            Assert.Contains(new DeviceDriverDroid().GetBondedDevices(), d => d.Address == scanner.Address);
+            Assert.True(File.Exists(Path.Combine(Xamarin.Essentials.FileSystem.AppDataDirectory, "BluetoothLeDevices.dat")));
+        }
+
+        [Fact]
+        public async Task UsbScannerIsNamedOnResumeConnectsAndLeavesWhenDetached()
+        {
+            IDevice found = null;
+            control.UsbDeviceFound += device => found = device;
+            var usb = Phone.AttachUsb(new Scanner("usb", "usb", "25", "SN0003", "7.87"));
+            Eventually(() => found != null);
+            Assert.Equal("Miracle-A9 Edge", found.Name);
+
+            await Connect(found);
+            Phone.DetachUsb(usb);
+            Eventually(() => !control.IsConnected && control.Devices.All(d => d.Address != usb.DeviceName) && control.ConnectedDevice.Count == 0);
+        }
+
+        [Fact]
+        public async Task ScannerSwitchedOffRaisesConnectionError()
+        {
+            var scanner = new Scanner("MR0001", "00:11:22:33:44:55", "25", "SN0001", "7.87") { IsPaired = true };
+            Phone.Devices.Add(scanner);
+            control.LoadBondedDevices();
+            await Connect(control.Devices[0]);
+
+            var error = false;
+            control.DeviceConnectionError += (s, e) => error = true;
+            scanner.SwitchOff();
+            Eventually(() => error);
+        }
+    }
+}
