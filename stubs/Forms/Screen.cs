@@ -57,6 +57,20 @@ namespace StandIn
             {
                 page.IsPlatformEnabled = true;
             }
+            if (element is NavigationPage navigation && element.Parent is Application)
+            {
+                // The page shown appears, and the one it replaces disappears.
+                var shown = navigation.CurrentPage;
+                shown?.SendAppearing();
+                navigation.PropertyChanged += (sender, e) =>
+                {
+                    if (e.PropertyName == NavigationPage.CurrentPageProperty.PropertyName && navigation.CurrentPage != shown)
+                    {
+                        shown?.SendDisappearing();
+                        (shown = navigation.CurrentPage)?.SendAppearing();
+                    }
+                };
+            }
             if (element is WebView web && !pages.ContainsKey(web))
             {
                 pages[web] = (null, null);

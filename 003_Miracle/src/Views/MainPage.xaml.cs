@@ -28,6 +28,10 @@ namespace Miracle.Views
             InitializeComponent();
             TitleView = titleView;
             SetTimer();
+
+            // The connection echo test, started and shown from the menu.
+            toolbarView.AddButton("start", ConnectionTest);
+            toolbarView.AddButton("show", show);
         }
 
         void SetTimer()
