@@ -13,10 +13,17 @@ namespace Tests
     [CollectionDefinition("Phone", DisableParallelization = true)]
     public class PhoneCollection
     {
+        /// <summary>
+        /// The web service stand-in, which the phone reaches as its proxy.
+        /// </summary>
+        public static StandIn.WebService Service { get; private set; }
+
         [ModuleInitializer]
-        internal static void UseOwnDataFolder()
+        internal static void StartPhoneWorld()
         {
             System.Environment.SetEnvironmentVariable("PHONE_DATA_DIR", Path.Combine(Path.GetTempPath(), "miracle-tests-" + System.Environment.ProcessId));
+            Service = new StandIn.WebService();
+            System.Environment.SetEnvironmentVariable("HTTP_PROXY", "http://127.0.0.1:" + Service.Port);
         }
 
         /// <summary>

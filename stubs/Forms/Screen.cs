@@ -130,7 +130,7 @@ namespace StandIn
                     using var response = await http.GetAsync(url);
                     if (response.IsSuccessStatusCode)
                     {
-                        page = (response.RequestMessage.RequestUri.ToString(), await response.Content.ReadAsStringAsync());
+                        page = (response.RequestMessage.RequestUri.AbsoluteUri, await response.Content.ReadAsStringAsync());
                         result = WebNavigationResult.Success;
                     }
                 }
@@ -170,7 +170,7 @@ namespace StandIn
                 if (m.Groups[1].Success)
                 {
                     Flush();
-                    var href = new Uri(new Uri(url), WebUtility.HtmlDecode(m.Groups[1].Value)).ToString();
+                    var href = new Uri(new Uri(url), WebUtility.HtmlDecode(m.Groups[1].Value)).AbsoluteUri;
                     tokens.Add("  " + Target(_ => Load(web, href)) + "<" + Regex.Replace(m.Groups[2].Value, "<[^>]+>", string.Empty).Trim() + ">");
                 }
                 else if (m.Groups[4].Success)
