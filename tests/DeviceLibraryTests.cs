@@ -56,4 +56,15 @@ namespace Tests
             Assert.Null(info.MachineID);
         }
     }
+
+    public class DeviceControlTests
+    {
+        [Fact]
+        public void WriteFailsOnceTheDriverIsReleased()
+        {
+            var control = new DeviceControl(null, null);
+            control.Free();
+            Assert.False(control.Write(MachineCommand.Beep11));
+        }
+    }
 }

@@ -104,9 +104,10 @@ namespace StandIn
                     stream.Write(Encoding.ASCII.GetBytes($"HTTP/1.1 {status}\r\nContent-Type: {type}; charset=utf-8\r\nContent-Length: {content.Length}\r\nConnection: close\r\n\r\n"));
                     stream.Write(content);
                 }
-                catch (Exception e) when (e is IOException || e is SocketException)
+                catch (Exception e)
                 {
-                    // The client went away.
+                    // The client went away, or sent no request it can read.
+                    Console.Error.WriteLine("web service stand-in: " + e.Message);
                 }
             }
         }

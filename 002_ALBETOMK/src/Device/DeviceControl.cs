@@ -563,9 +563,8 @@ namespace ALBETO.MK.Device
                 {
                     try
                     {
-                        // A null DeviceDriver here throws NullReferenceException, which is not
-                        // caught, despite the ?. on the next line.
-                        if (DeviceDriver.CanWrite)
+                        // A released driver (Free) cannot write, like a closed link.
+                        if (DeviceDriver?.CanWrite ?? false)
                         {
                             DeviceDriver?.Write(value);
                             // WriteCallback is raised on a separate task, so a slow or throwing

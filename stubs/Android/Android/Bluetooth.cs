@@ -166,17 +166,31 @@ namespace Android.Bluetooth
             Thread.Sleep(300);
             var scanner = device.Scanner;
             if (!Phone.BluetoothOn || scanner == null
-                || !scanner.Link(text => incoming.Add(Encoding.UTF8.GetBytes(text)), Break))
+                || !scanner.Link(Receive, Break))
             {
                 throw new Java.IO.IOException("read failed, socket might closed or timeout");
             }
             IsConnected = true;
         }
 
+        private void Receive(string text)
+        {
+            lock (incoming)
+            {
+                if (!broken)
+                {
+                    incoming.Add(Encoding.UTF8.GetBytes(text));
+                }
+            }
+        }
+
         private void Break()
         {
-            broken = true;
-            incoming.CompleteAdding();
+            lock (incoming)
+            {
+                broken = true;
+                incoming.CompleteAdding();
+            }
         }
 
         public void Close()
@@ -271,7 +285,15 @@ namespace Android.Bluetooth
             {
                 foreach (var action in binder.GetConsumingEnumerable())
                 {
-                    action();
+                    try
+                    {
+                        action();
+                    }
+                    catch (Exception e)
+                    {
+                        // As Android does, a callback's exception is logged, not thrown.
+                        Phone.Report("[app error] GATT callback: " + e.Message);
+                    }
                 }
             }) { IsBackground = true, Name = "binder" }.Start();
             Post(() =>
