@@ -71,6 +71,44 @@ namespace Tests
         }
 
         [Fact]
+        public void BluetoothOffAtStartIsTurnedOnAtTheUsersWordThenTheDevicePageOpens()
+        {
+            Phone.BluetoothOn = false;
+            Launch();
+            Eventually(() => Phone.Dialogs.Count == 1);
+            Phone.Dialogs[0].Answer("Allow");
+            Eventually(() => Screen.CurrentPage is DevicePage && Screen.Render().Contains("Miracle-0001"));
+        }
+
+        [Fact]
+        public void AttachedUsbScannerIsOfferedAndConnectsWhenTheUserAgrees()
+        {
+            LaunchToDevicePage();
+            var usb = new Scanner("usb", "usb", "25", "SN0003", "7.87");
+            Phone.AttachUsb(usb);
+            Assert.Single(Phone.Dialogs).Answer("OK");
+            Answer(Text(TextIndex.RequestResponseConnect), Text(TextIndex.Yes));
+            Eventually(() => usb.IsLinked && Screen.Render().Contains(Text(TextIndex.ConnectedListHeader)));
+        }
+
+        [Fact]
+        public void FirstStartFollowsThePhonesLanguageOrEnglish()
+        {
+            try
+            {
+                Phone.Language = "ko";
+                Launch();
+                Eventually(() => Text(TextIndex.UserSettingPageTitle) == "사용자 설정");
+                Phone.Language = "fr";
+                Assert.Equal(Language.English, Language.Default);
+            }
+            finally
+            {
+                Phone.Language = "en";
+            }
+        }
+
+        [Fact]
         public void ConnectedScannerIsSavedAndReconnectedAfterRestart()
         {
             LaunchToDevicePage();

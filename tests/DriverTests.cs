@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -93,15 +94,21 @@ namespace Tests
         }
 
         [Fact]
-        public async Task UsbScannerIsNamedOnResumeConnectsAndLeavesWhenDetached()
+        public async Task UsbScannerHandedOverByTheSystemIsNamedConnectsAndLeavesWhenDetached()
         {
-            IDevice found = null;
-            control.UsbDeviceFound += device => found = device;
-            var usb = Phone.AttachUsb(new Scanner("usb", "usb", "25", "SN0003", "7.87"));
-            Eventually(() => found != null);
-            Assert.Equal("Miracle-A9 Edge", found.Name);
+            var found = new List<IDevice>();
+            control.UsbDeviceFound += found.Add;
+            Phone.AttachUsb(new Scanner("unlisted", "unlisted", "25", "SN0009", "7.87"), 0x1234);
+            Assert.Empty(Phone.Dialogs);
+            Phone.AttachUsb(new Scanner("refused", "refused", "25", "SN0008", "7.87"));
+            Assert.Single(Phone.Dialogs).Answer("Cancel");
 
-            await Connect(found);
+            var usb = Phone.AttachUsb(new Scanner("usb", "usb", "25", "SN0003", "7.87"), 0x23A3);
+            Assert.Single(Phone.Dialogs).Answer("OK");
+            Eventually(() => found.Count > 0);
+            Assert.Equal(("Miracle-A9 Edge", usb.DeviceName), (Assert.Single(found).Name, found[0].Address));
+
+            await Connect(found[0]);
             Phone.DetachUsb(usb);
             Eventually(() => !control.IsConnected && control.Devices.All(d => d.Address != usb.DeviceName) && control.ConnectedDevice.Count == 0);
         }

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
+using ALBETO.MK.Device;
 using Miracle.Environment;
 using Miracle.Views;
 using StandIn;
@@ -64,6 +66,61 @@ namespace Tests
 
             scanner.Send("!ST7;");
             Eventually(() => Session("SN0001").Statuses.Contains("!ST7;"));
+        }
+
+        [Fact]
+        public void NetworkLossShowsTheErrorUntilItReturnsAndAFailedLoadOffersRetry()
+        {
+            Phone.Back();
+            Eventually(() => Session("SN0001") != null);
+            var sessions = Service.Sessions.Count;
+            Phone.NetworkOn = false;
+            Eventually(() => Screen.Render().Contains(TextResource.Text[TextIndex.NetworkError]));
+            Phone.NetworkOn = true;
+            Eventually(() => Service.Sessions.Count > sessions && !Screen.Render().Contains(TextResource.Text[TextIndex.NetworkError]));
+
+            Tap("<!NC25,1;>");
+            Eventually(() => Screen.Render().Contains("sessionID="));
+            var (id, session) = Service.Sessions.Single(s => s.Value == Session("SN0001"));
+            Service.Sessions.TryRemove(id, out _);
+            Tap("(refresh.png)");
+            Eventually(() => Screen.Render().Contains("<" + TextResource.Text[TextIndex.Retry] + ">"));
+            Service.Sessions[id] = session;
+            Tap("<" + TextResource.Text[TextIndex.Retry] + ">");
+            Eventually(() => !Screen.Render().Contains(TextResource.Text[TextIndex.Retry]) && Screen.Render().Contains("Chosen: !NC25,1;"));
+        }
+
+        [Fact]
+        public void EchoTestCountsTheEchoesTheScannerSendsBack()
+        {
+            Phone.Back();
+            Tap("<!NC25,1;>");
+            Eventually(() => scanner.Received.Contains("!NC25,1;"));
+            Tap("(gear.png)");
+            Tap("<start>");
+            // The echoes are counted as they are read, and each is posted to the session.
+            Eventually(() => Session("SN0001").Statuses.Count(f => f == MachineCommand.Echo) == 30);
+            Tap("<stop>");
+            Tap("<show>");
+            Eventually(() => Screen.OpenAlerts.Any(a => a.Contains("보낸 에코 수 : 30\r\n읽은 에코 수 : 30")));
+        }
+
+        [Fact]
+        public void StoreLinkOpensTheStoreAppAndThePageStays()
+        {
+            var reports = new ConcurrentQueue<string>();
+            Phone.Reported += reports.Enqueue;
+            try
+            {
+                Phone.Back();
+                Tap("<App>");
+                Eventually(() => reports.Contains("[opened] market://details?id=" + Compile.AndroidPackageName));
+                Assert.Contains("main.aspx?mid=25", Screen.Render());
+            }
+            finally
+            {
+                Phone.Reported -= reports.Enqueue;
+            }
         }
 
         [Fact]

@@ -151,5 +151,14 @@ namespace Xamarin.Forms.Platform.Android
     public class FormsAppCompatActivity : global::Android.App.Activity
     {
         protected void LoadApplication(Application application) => Screen.Show(application);
+
+        /// <summary>
+        /// The app's alerts close with it.
+        /// </summary>
+        protected override void OnDestroy()
+        {
+            base.OnDestroy();
+            Screen.Clear();
+        }
     }
 }

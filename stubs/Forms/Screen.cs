@@ -26,17 +26,22 @@ namespace StandIn
         internal static void Show(Application application)
         {
             app = application;
-            lock (alerts)
-            {
-                alerts.Clear();
-            }
-            pages.Clear();
+            Clear();
             MessagingCenter.Unsubscribe<Page, AlertArguments>(subscriber, Page.AlertSignalName);
             MessagingCenter.Unsubscribe<Page, PromptArguments>(subscriber, Page.PromptSignalName);
             MessagingCenter.Subscribe<Page, AlertArguments>(subscriber, Page.AlertSignalName, (page, alert) => Open(alert, alert.Title));
             MessagingCenter.Subscribe<Page, PromptArguments>(subscriber, Page.PromptSignalName, (page, prompt) => Open(prompt, prompt.Title));
             application.DescendantAdded += (sender, e) => Attach(e.Element);
             Attach(application);
+        }
+
+        internal static void Clear()
+        {
+            lock (alerts)
+            {
+                alerts.Clear();
+            }
+            pages.Clear();
         }
 
         private static void Open(object dialog, string title)

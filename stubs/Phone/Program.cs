@@ -98,8 +98,9 @@ string Command(string[] words, string text)
         case "usb":
             if (words[1] == "attach")
             {
-                // usb attach NAME MACHINE-ID SERIAL FIRMWARE
-                return "attached " + Phone.AttachUsb(new Scanner(words[2], words[2], words[3], words[4], words[5])).DeviceName;
+                // usb attach NAME MACHINE-ID SERIAL FIRMWARE [PRODUCT-ID], the product ID in hex
+                var scanner = new Scanner(words[2], words[2], words[3], words[4], words[5]);
+                return "attached " + (words.Length > 6 ? Phone.AttachUsb(scanner, Convert.ToInt32(words[6], 16)) : Phone.AttachUsb(scanner)).DeviceName;
             }
             Phone.DetachUsb(Android.Hardware.Usb.UsbManager.Attached.First(u => u.Scanner.Name == words[2] || u.DeviceName == words[2]));
             return null;
@@ -111,7 +112,7 @@ string Command(string[] words, string text)
         case "help":
             return "tap N | pick N ITEM | answer TEXT | back | wait SECONDS | bt|location|net|screen on|off\n"
                 + "scanner NAME ADDRESS MACHINE-ID SERIAL FIRMWARE [le] [paired] | device NAME ADDRESS [paired]\n"
-                + "off NAME | on NAME | send NAME FRAME | usb attach NAME MACHINE-ID SERIAL FIRMWARE | usb detach NAME\n"
+                + "off NAME | on NAME | send NAME FRAME | usb attach NAME MACHINE-ID SERIAL FIRMWARE [PRODUCT-ID] | usb detach NAME\n"
                 + "restart | quit";
         default:
             return "unknown command; type 'help'";

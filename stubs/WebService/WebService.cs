@@ -164,7 +164,7 @@ namespace StandIn
 
         /// <summary>
         /// The device's page: its choices of decoding data as links to the session's address,
-        /// the chosen one and the statuses the scanner sent.
+        /// the chosen one, the statuses the scanner sent and a link to the app's store page.
         /// </summary>
         private static string Page(Session session, string id, string statusUrl)
         {
@@ -181,7 +181,7 @@ namespace StandIn
             {
                 session.Statuses.ForEach(s => html.Append($"<li>{HttpUtility.HtmlEncode(s)}</li>"));
             }
-            return html.Append("</ul></body></html>").ToString();
+            return html.Append("</ul><p><a href=\"https://play.google.com/store/apps/details?id=com.example.miracle\">App</a></p></body></html>").ToString();
         }
 
         public static void Main(string[] args)

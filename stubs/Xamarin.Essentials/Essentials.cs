@@ -45,7 +45,23 @@ namespace Xamarin.Essentials
 
     public static class DeviceDisplay
     {
-        public static bool KeepScreenOn { get; set; }
+        private static bool keepScreenOn;
+
+        /// <summary>
+        /// Printed when it changes, as a vibration is.
+        /// </summary>
+        public static bool KeepScreenOn
+        {
+            get => keepScreenOn;
+            set
+            {
+                if (keepScreenOn != value)
+                {
+                    keepScreenOn = value;
+                    Phone.Report(value ? "[screen] kept on" : "[screen] may turn off");
+                }
+            }
+        }
     }
 
     public static class Vibration
@@ -56,11 +72,15 @@ namespace Xamarin.Essentials
     public static class Launcher
     {
         /// <summary>
-        /// The stand-in phone has no app store to open.
+        /// The stand-in phone's store app opens market: addresses.
         /// </summary>
-        public static Task<bool> CanOpenAsync(string uri) => Task.FromResult(false);
+        public static Task<bool> CanOpenAsync(string uri) => Task.FromResult(uri.StartsWith("market:"));
 
-        public static Task OpenAsync(string uri) => Task.CompletedTask;
+        public static Task OpenAsync(string uri)
+        {
+            Phone.Report("[opened] " + uri);
+            return Task.CompletedTask;
+        }
     }
 
     public static class Platform

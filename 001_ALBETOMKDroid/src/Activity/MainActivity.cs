@@ -1,4 +1,6 @@
 using Android.App;
+using Android.Content.PM;
+using Android.Hardware.Usb;
 using Android.OS;
 using ALBETO.MK.Device;
 using ALBETO.MK.Droid.Device;
@@ -13,9 +15,13 @@ namespace ALBETO.MK.Droid.Activity
 {
     /// <summary>
     /// The launcher: initialises Xamarin.Forms, registers the platform services the shared code
-    /// asks DependencyService for, and loads the app.
+    /// asks DependencyService for, and loads the app. It also takes the PL2303 adapters that
+    /// device_filter.xml lists when they are attached; being single-top, the running activity gets
+    /// that intent and resumes, and UsbSerialDroid then enumerates the adapter.
     /// </summary>
-    [Activity(Label = "Miracle", MainLauncher = true)]
+    [Activity(Label = "Miracle", MainLauncher = true, LaunchMode = LaunchMode.SingleTop)]
+    [IntentFilter(new[] { UsbManager.ActionUsbDeviceAttached })]
+    [MetaData(UsbManager.ActionUsbDeviceAttached, Resource = "@xml/device_filter")]
     public class MainActivity : BaseActivity
     {
         protected override void OnCreate(Bundle savedInstanceState)

@@ -755,8 +755,8 @@ namespace ALBETO.MK.Device
             {
                 // ドライバの参照カウントを減らす
                 DeviceDriver?.Dispose();
-                // After this, every member that uses DeviceDriver without ?. throws, including
-                // Write, Read, EnableBluetooth and Connect.
+                // After this, Write returns false, and every member that uses DeviceDriver without
+                // ?. throws, including Read, EnableBluetooth and Connect.
                 DeviceDriver = null;
             }
         }

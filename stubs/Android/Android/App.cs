@@ -19,6 +19,37 @@ namespace Android.App
     {
         public bool MainLauncher { get; set; }
         public string Label { get; set; }
+        public LaunchMode LaunchMode { get; set; }
+    }
+
+    /// <summary>
+    /// The manifest's intent-filter of an activity: the actions the system may start it for.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class IntentFilterAttribute : Attribute
+    {
+        public IntentFilterAttribute(string[] actions)
+        {
+            Actions = actions;
+        }
+
+        public string[] Actions { get; }
+    }
+
+    /// <summary>
+    /// The manifest's meta-data of an activity; Resource names one of the app's resources, such as
+    /// "@xml/device_filter".
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class MetaDataAttribute : Attribute
+    {
+        public MetaDataAttribute(string name)
+        {
+            Name = name;
+        }
+
+        public string Name { get; }
+        public string Resource { get; set; }
     }
 
     public static class Application
@@ -76,6 +107,11 @@ namespace Android.App
             lock (Phone.Receivers)
             {
                 Phone.Receivers.RemoveAll(r => r.Context == this);
+            }
+            lock (Phone.Dialogs)
+            {
+                // The requests it left open go with it.
+                Phone.Dialogs.RemoveAll(d => d.Owner == this);
             }
             if (Phone.CurrentActivity == this)
             {
@@ -216,6 +252,12 @@ namespace Android.Content.PM
     {
         Denied = -1,
         Granted = 0,
+    }
+
+    public enum LaunchMode
+    {
+        Multiple = 0,
+        SingleTop = 1,
     }
 }
 

@@ -86,7 +86,7 @@ namespace Android.Bluetooth
                     }
                     Phone.Broadcast(new Intent(BluetoothDevice.ActionFound).PutExtra(BluetoothDevice.ExtraDevice, new BluetoothDevice(device.Address)));
                 }
-                if (!cancel.Token.WaitHandle.WaitOne(6000 - 700 * Phone.Devices.Count))
+                if (!cancel.Token.WaitHandle.WaitOne(Math.Max(0, 6000 - 700 * Phone.Devices.Count)))
                 {
                     CancelDiscovery();
                 }
@@ -221,11 +221,18 @@ namespace Android.Bluetooth
             public override long Length => throw new NotSupportedException();
             public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
 
+            /// <summary>
+            /// Waits for the first bytes, then takes with them all that has arrived.
+            /// </summary>
             public override int Read(byte[] buffer, int offset, int count)
             {
                 if (pending.Length == 0 && !socket.incoming.TryTake(out pending, Timeout.Infinite))
                 {
                     throw new Java.IO.IOException("bt socket closed, read return: -1");
+                }
+                while (pending.Length < count && socket.incoming.TryTake(out var more))
+                {
+                    pending = pending.Concat(more).ToArray();
                 }
                 var n = Math.Min(count, pending.Length);
                 Array.Copy(pending, 0, buffer, offset, n);
@@ -266,7 +273,9 @@ namespace Android.Bluetooth
 
     /// <summary>
     /// GATT client of an LE scanner. Its callbacks run on a thread of its own, as Android's binder
-    /// thread; the scanner's service 0000fff0 has a write and a notify characteristic.
+    /// thread; the scanner's service 0000fff0 has a write and a notify characteristic, whose
+    /// replies reach the app once it enabled them on the phone and, through the descriptor, on the
+    /// scanner.
     /// </summary>
     public sealed class BluetoothGatt : Java.Lang.Object
     {
@@ -337,8 +346,11 @@ namespace Android.Bluetooth
         private void Notify(string text) => Post(() =>
         {
             var notifier = service.Characteristics[1];
-            notifier.SetValue(Encoding.UTF8.GetBytes(text));
-            callback.OnCharacteristicChanged(this, notifier);
+            if (notifier.Notifying && notifier.Descriptors[0].Written.SequenceEqual(BluetoothGattDescriptor.EnableNotificationValue))
+            {
+                notifier.SetValue(Encoding.UTF8.GetBytes(text));
+                callback.OnCharacteristicChanged(this, notifier);
+            }
         });
 
         private void Lost() => Post(() =>
@@ -355,11 +367,19 @@ namespace Android.Bluetooth
 
         public BluetoothGattService GetService(UUID uuid) => uuid.Equals(ServiceUuid) ? service : null;
 
-        public bool SetCharacteristicNotification(BluetoothGattCharacteristic characteristic, bool enable) => true;
+        public bool SetCharacteristicNotification(BluetoothGattCharacteristic characteristic, bool enable)
+        {
+            characteristic.Notifying = enable;
+            return true;
+        }
 
         public bool WriteDescriptor(BluetoothGattDescriptor descriptor)
         {
-            Post(() => callback.OnDescriptorWrite(this, descriptor, GattStatus.Success));
+            Post(() =>
+            {
+                descriptor.Written = descriptor.Value;
+                callback.OnDescriptorWrite(this, descriptor, GattStatus.Success);
+            });
             return true;
         }
 
@@ -416,6 +436,11 @@ namespace Android.Bluetooth
 
         public IList<BluetoothGattDescriptor> Descriptors { get; } = new List<BluetoothGattDescriptor>();
 
+        /// <summary>
+        /// The phone passes its notifications on to the app.
+        /// </summary>
+        internal bool Notifying { get; set; }
+
         public bool SetValue(string text) => SetValue(Encoding.UTF8.GetBytes(text));
 
         public bool SetValue(byte[] bytes)
@@ -431,7 +456,18 @@ namespace Android.Bluetooth
     {
         public static IList<byte> EnableNotificationValue { get; } = new byte[] { 1, 0 };
 
-        public bool SetValue(byte[] value) => true;
+        internal byte[] Value { get; private set; } = Array.Empty<byte>();
+
+        /// <summary>
+        /// The value last written to the scanner.
+        /// </summary>
+        internal byte[] Written { get; set; } = Array.Empty<byte>();
+
+        public bool SetValue(byte[] value)
+        {
+            Value = value;
+            return true;
+        }
     }
 }
 

@@ -28,17 +28,20 @@ namespace Android.Hardware.Usb
 
     public sealed class UsbManager : Java.Lang.Object
     {
+        public const string ActionUsbDeviceAttached = "android.hardware.usb.action.USB_DEVICE_ATTACHED";
         public const string ActionUsbDeviceDetached = "android.hardware.usb.action.USB_DEVICE_DETACHED";
         public const string ExtraDevice = "device";
 
         public static readonly List<UsbDevice> Attached = new List<UsbDevice>();
 
+        /// <summary>
+        /// The adapters the user let the app open, each until it is detached.
+        /// </summary>
+        public static readonly List<UsbDevice> Permitted = new List<UsbDevice>();
+
         public IDictionary<string, UsbDevice> DeviceList => Attached.ToList().ToDictionary(d => d.DeviceName);
 
-        /// <summary>
-        /// The app's device filter names the adapters, so the system grants it each one attached.
-        /// </summary>
-        public bool HasPermission(UsbDevice device) => Attached.Contains(device);
+        public bool HasPermission(UsbDevice device) => Permitted.Contains(device);
     }
 }
 
@@ -85,7 +88,7 @@ namespace StandIn
         protected bool Open(int index)
         {
             var device = At(index);
-            if (device == null)
+            if (device == null || !manager.HasPermission(device))
             {
                 return false;
             }

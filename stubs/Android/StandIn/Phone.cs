@@ -4,8 +4,10 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using Android.Content;
 
 namespace StandIn
@@ -114,7 +116,12 @@ namespace StandIn
         public static bool LocationPermitted { get; set; }
         public static bool NetworkOn { get; set; } = true;
         public static bool ScreenOn { get; set; } = true;
-        public static string Language { get; set; } = "en";
+
+        /// <summary>
+        /// The phone's language: PHONE_LANGUAGE, or English.
+        /// </summary>
+        public static string Language { get; set; } =
+            System.Environment.GetEnvironmentVariable("PHONE_LANGUAGE") is string language && language != string.Empty ? language : "en";
 
         /// <summary>
         /// Bluetooth devices known to the phone: paired ones and those in radio range.
@@ -150,25 +157,59 @@ namespace StandIn
         private static int usbNumber;
 
         /// <summary>
-        /// Plugs a PL2303 adapter with the scanner behind it; the app's activity resumes, as on a
-        /// phone that hands the attached device to it.
+        /// Plugs a PL2303 adapter with the scanner behind it. When the launcher's intent filter and
+        /// the device filter its meta-data names take the adapter, the system asks whether to open
+        /// the app for it; at OK the app gets permission for the adapter and the intent: the
+        /// running activity, if single-top, pauses and resumes, else the launcher starts.
         /// </summary>
         public static Android.Hardware.Usb.UsbDevice AttachUsb(Scanner scanner, int productId = 0x2303)
         {
             var device = new Android.Hardware.Usb.UsbDevice($"/dev/bus/usb/001/{++usbNumber:000}", 0x067B, productId, scanner);
             Android.Hardware.Usb.UsbManager.Attached.Add(device);
-            var activity = CurrentActivity;
-            if (activity != null)
+            var launcher = FindLauncher();
+            var declared = launcher.GetCustomAttribute<Android.App.ActivityAttribute>();
+            if (TakesUsbDevice(launcher, device))
             {
-                Post(() => activity.PerformPause());
-                Post(() => activity.PerformResume());
+                Ask($"Open {declared.Label} to handle the USB device {device.VendorId:X4}:{device.ProductId:X4}?", "OK", "Cancel", ok =>
+                {
+                    if (!ok || !Android.Hardware.Usb.UsbManager.Attached.Contains(device))
+                    {
+                        return;
+                    }
+                    Android.Hardware.Usb.UsbManager.Permitted.Add(device);
+                    if (CurrentActivity != null && declared.LaunchMode == Android.Content.PM.LaunchMode.SingleTop)
+                    {
+                        CurrentActivity.PerformPause();
+                        CurrentActivity.PerformResume();
+                    }
+                    else
+                    {
+                        Launch(launcher);
+                    }
+                }, bySystem: true);
             }
             return device;
+        }
+
+        /// <summary>
+        /// Whether the activity is declared for attached USB devices and one of the usb-device
+        /// entries of the resource its meta-data names has the adapter's vendor and product ID.
+        /// </summary>
+        private static bool TakesUsbDevice(Type activity, Android.Hardware.Usb.UsbDevice device)
+        {
+            const string action = Android.Hardware.Usb.UsbManager.ActionUsbDeviceAttached;
+            var filter = activity.GetCustomAttributes<Android.App.MetaDataAttribute>().FirstOrDefault(m => m.Name == action)?.Resource;
+            using var resource = filter == null ? null : activity.Assembly.GetManifestResourceStream(filter.TrimStart('@'));
+            return resource != null
+                && activity.GetCustomAttributes<Android.App.IntentFilterAttribute>().Any(f => f.Actions.Contains(action))
+                && XDocument.Load(resource).Descendants("usb-device").Any(d =>
+                    (int)d.Attribute("vendor-id") == device.VendorId && (int)d.Attribute("product-id") == device.ProductId);
         }
 
         public static void DetachUsb(Android.Hardware.Usb.UsbDevice device)
         {
             Android.Hardware.Usb.UsbManager.Attached.Remove(device);
+            Android.Hardware.Usb.UsbManager.Permitted.Remove(device);
             device.Scanner.Drop();
             var intent = new Intent(Android.Hardware.Usb.UsbManager.ActionUsbDeviceDetached);
             intent.PutExtra(Android.Hardware.Usb.UsbManager.ExtraDevice, device);
@@ -250,13 +291,15 @@ namespace StandIn
 
         /// <summary>
         /// Shows a system dialog; the user's answer, one of the buttons, goes to the callback on
-        /// the main thread.
+        /// the main thread. Unless the system asks of itself, the dialog is the current activity's
+        /// request and closes with it.
         /// </summary>
-        public static void Ask(string message, string yes, string no, Action<bool> answered)
+        public static void Ask(string message, string yes, string no, Action<bool> answered, bool bySystem = false)
         {
             lock (Dialogs)
             {
-                Dialogs.Add(new Dialog(message, new[] { yes, no }, text => Post(() => answered(text == yes))));
+                Dialogs.Add(new Dialog(message, new[] { yes, no }, text => Post(() => answered(text == yes)))
+                { Owner = bySystem ? null : CurrentActivity });
             }
             Report("[system] " + message);
         }
@@ -284,6 +327,11 @@ namespace StandIn
 
         public string Message { get; }
         public string[] Buttons { get; }
+
+        /// <summary>
+        /// The activity whose request it is.
+        /// </summary>
+        internal Android.App.Activity Owner { get; init; }
 
         public void Answer(string button)
         {
