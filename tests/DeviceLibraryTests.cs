@@ -29,6 +29,17 @@ namespace Tests
             buffer.PushBack("xx!LB1;");
             Assert.Equal("!LB1;", buffer.PopFront());
         }
+
+        [Fact]
+        public void WaitsForTheEndAfterAStartWhoseFrontWasMissed()
+        {
+            var buffer = new DeviceReadBuffer();
+            buffer.PushBack("87;!RY25,");
+            Assert.False(buffer.IsCompleted);
+
+            buffer.PushBack(";");
+            Assert.Equal("!RY25,;", buffer.PopFront());
+        }
     }
 
     public class DeviceInfoTests
@@ -65,6 +76,14 @@ namespace Tests
             var control = new DeviceControl(null, null);
             control.Free();
             Assert.False(control.Write(MachineCommand.Beep11));
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task AFailedDisconnectDoesNotBlockTheNext()
+        {
+            var control = new DeviceControl(null, null);
+            await Assert.ThrowsAsync<System.ArgumentOutOfRangeException>(control.DisConnectAsync);
+            await Assert.ThrowsAsync<System.ArgumentOutOfRangeException>(control.DisConnectAsync);
         }
     }
 }

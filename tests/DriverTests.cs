@@ -6,6 +6,8 @@ using System.Threading.Tasks;
 using ALBETO.MK.Device;
 using ALBETO.MK.Droid.Activity;
 using ALBETO.MK.Droid.Device;
+using ALBETO.MK.Droid.Device.Bluetooth.LE;
+using ALBETO.MK.Droid.Device.Usb;
 using Miracle.Environment;
 using Miracle.Utils;
 using StandIn;
@@ -64,10 +66,29 @@ namespace Tests
             scanner.Send("!ST1;");
             Eventually(() => read == "!ST1;");
 
+            // A scanner paired while connected is not yet in the list that the disconnect sorts.
+            Phone.Devices.Add(new Scanner("MR0005", "00:11:22:33:44:99", "25", "SN0005", "7.87") { IsPaired = true });
             var disconnected = false;
             control.DeviceDisConnected += (s, e) => disconnected = true;
             await control.DisConnectAsync();
             Eventually(() => disconnected && !scanner.IsLinked);
+        }
+
+        [Fact]
+        public async Task ConnectingWithBluetoothOffEndsOnceItIsOnAndConnected()
+        {
+            var scanner = new Scanner("MR0001", "00:11:22:33:44:55", "25", "SN0001", "7.87") { IsPaired = true };
+            Phone.Devices.Add(scanner);
+            control.LoadBondedDevices();
+            control.SelectedDevice = control.Devices[0];
+            Phone.BluetoothOn = false;
+
+            var connecting = control.ConnectAsync();
+            Eventually(() => Phone.Dialogs.Count == 1);
+            Assert.False(connecting.IsCompleted);
+            Phone.Dialogs[0].Answer("Allow");
+            await connecting;
+            Assert.True(control.IsConnected);
         }
 
         [Fact]
@@ -94,6 +115,26 @@ namespace Tests
         }
 
         [Fact]
+        public void LeDriverMadeWhileBluetoothIsOffScansOnceItIsOnAndRefusesADeviceWithoutTheService()
+        {
+            var scanner = new Scanner("MR0002", "00:11:22:33:44:66", "5", "SN0002", "1.2") { IsLe = true };
+            var band = new Scanner("Band", "00:11:22:33:44:77") { IsLe = true };
+            Phone.Devices.AddRange(new[] { scanner, band });
+            Phone.BluetoothOn = false;
+            using var le = new BluetoothLeDroid();
+            Phone.BluetoothOn = true;
+
+            var found = new List<IDevice>();
+            le.StartDiscovery(found.Add);
+            le.StopDiscovery();
+            Assert.Contains(found, d => d.Address == scanner.Address);
+
+            Assert.Throws<IOException>(() => le.Connect(band.Address));
+            Eventually(() => !le.IsConnected && !band.IsLinked);
+            Assert.Empty(le.GetBondedDevices());
+        }
+
+        [Fact]
         public async Task UsbScannerHandedOverByTheSystemIsNamedConnectsAndLeavesWhenDetached()
         {
             var found = new List<IDevice>();
@@ -111,6 +152,38 @@ namespace Tests
             await Connect(found[0]);
             Phone.DetachUsb(usb);
             Eventually(() => !control.IsConnected && control.Devices.All(d => d.Address != usb.DeviceName) && control.ConnectedDevice.Count == 0);
+
+            // Released with the app, the driver hears no more of the adapters.
+            var errors = new List<string>();
+            Phone.Reported += errors.Add;
+            control.Free();
+            Phone.DetachUsb(Phone.AttachUsb(new Scanner("late", "late", "25", "SN0010", "7.87"), 0x1234));
+            Phone.Settle();
+            Phone.Reported -= errors.Add;
+            Assert.DoesNotContain(errors, e => e.StartsWith("[app error]"));
+        }
+
+        [Fact]
+        public void UsbScanThatFailsDoesNotStopTheNext()
+        {
+            control.Free();
+            var usb = new UsbSerialDroid();
+            var found = new List<IDevice>();
+            usb.RegisterBackgroundDiscoveryCallback(device =>
+            {
+                found.Add(device);
+                if (found.Count == 1)
+                {
+                    throw new InvalidOperationException("handler failed");
+                }
+            }, device => { }, MachineID.Instance);
+
+            Phone.AttachUsb(new Scanner("usb1", "usb1", "25", "SN0003", "7.87"));
+            Assert.Single(Phone.Dialogs).Answer("OK");
+            Eventually(() => found.Count == 1);
+            Phone.AttachUsb(new Scanner("usb2", "usb2", "25", "SN0004", "7.87"));
+            Assert.Single(Phone.Dialogs).Answer("OK");
+            Eventually(() => found.Count == 2);
         }
 
         [Fact]

@@ -459,12 +459,15 @@ namespace ALBETO.MK.Device
             // Only Bluetooth selections need the radio enabled first. USB connects directly.
             if (InvokeRequired && SelectedDevice is Bluetooth.BtDeviceExtension)
             {
-                // The callback is async void, so ConnectAsync can return before the connection
-                // finishes when this path is taken.
-                EnableBluetooth(async () =>
+                // The driver runs the callback once the user has answered; the connection is
+                // awaited after it, so ConnectAsync ends when the connection does.
+                var answered = new TaskCompletionSource<bool>();
+                EnableBluetooth(() =>
                 {
-                    await Connection();
+                    answered.SetResult(true);
                 });
+                await answered.Task;
+                await Connection();
             }
             else
             {
@@ -481,11 +484,16 @@ namespace ALBETO.MK.Device
             if (!IsDisConnecting)
             {
                 IsDisConnecting = true;
-                // If DisConnection throws, IsDisConnecting stays true and every later
-                // DisConnectAsync is ignored. For example, ConnectedDevice[0] throws when the list
-                // is empty.
-                await DisConnection();
-                IsDisConnecting = false;
+                // Cleared even when DisConnection throws (ConnectedDevice[0] throws when the list
+                // is empty), so a later DisConnectAsync still runs.
+                try
+                {
+                    await DisConnection();
+                }
+                finally
+                {
+                    IsDisConnecting = false;
+                }
             }
         }
 
@@ -1080,7 +1088,9 @@ namespace ALBETO.MK.Device
             List<IDevice> unBondedList;
 
             // ペアリング済デバイスリストの作成
-            for (int index = 0; index < BondedCount; index++)
+            // The driver may list more paired devices than Devices holds (paired since the list
+            // was loaded), so the count is bounded by Devices.
+            for (int index = 0; index < BondedCount && index < Devices.Count; index++)
             {
                 bondedList.Add(Devices[index]);
             }

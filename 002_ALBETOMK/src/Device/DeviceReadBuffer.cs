@@ -25,7 +25,7 @@ namespace ALBETO.MK.Device
         /// <summary>
         /// バッファの先頭に1件分の依頼コマンド（"!（命令名）;"）が揃っているかどうか
         /// </summary>
-        public bool IsCompleted => builder.ToString().Contains(StartToken) && builder.ToString().Contains(EndToken);
+        public bool IsCompleted => builder.ToString().Contains(StartToken) && builder.ToString().IndexOf(EndToken, builder.ToString().IndexOf(StartToken)) >= 0;
 
         /// <summary>
         /// バッファの末尾にデータを追加する
@@ -45,15 +45,14 @@ namespace ALBETO.MK.Device
         {
             var message = builder.ToString();
             var startIndex = message.IndexOf(StartToken);
-            // If ";" occurs before "!" (e.g. leftover "x;!QY"), length goes to zero or below and
-            // Substring throws.
-            var length = message.IndexOf(EndToken) - startIndex + 1;
+            // The end is searched from the start, so a leftover ";" before "!" (e.g. "x;!QY;") is
+            // left in front and not taken as the frame's end.
+            var length = message.IndexOf(EndToken, startIndex) - startIndex + 1;
             var value = message.Substring(startIndex, length);
 
             builder.Remove(startIndex, length);
 
-            // Only reachable when length is zero. The buffer is then wiped rather than left
-            // looping on an empty pop.
+            // A frame always holds both tokens, so this wipe is not reached from IsCompleted.
             if (value == string.Empty)
             {
                 Clear();

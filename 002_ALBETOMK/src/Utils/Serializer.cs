@@ -23,11 +23,13 @@ namespace ALBETO.MK.Utils
         /// <param name="fileName"></param>
         public static void SerializeToFile(T t, string fileName)
         {
-            // FileMode.Create truncates an existing file. If serialization throws, the stream is
-            // not closed here and the handle stays open until finalized.
-            var fileStream = new FileStream(fileName, FileMode.Create);
-            SerializeToStream(t, fileStream);
-            fileStream.Close();
+            // FileMode.Create truncates an existing file. The stream is closed even if
+            // serialization throws.
+            using (var fileStream = new FileStream(fileName, FileMode.Create))
+            {
+                SerializeToStream(t, fileStream);
+                fileStream.Close();
+            }
         }
 
         /// <summary>
@@ -38,11 +40,13 @@ namespace ALBETO.MK.Utils
         public static T DeserializeFromFile(string fileName)
         {
             // FileMode.Open throws FileNotFoundException when the file is missing. A failed read
-            // also leaves the stream open.
-            FileStream fileStream = new FileStream(fileName, FileMode.Open);
-            var t = DeserializeFromStream(fileStream);
-            fileStream.Close();
-            return t;
+            // still closes the stream.
+            using (FileStream fileStream = new FileStream(fileName, FileMode.Open))
+            {
+                var t = DeserializeFromStream(fileStream);
+                fileStream.Close();
+                return t;
+            }
         }
 
         /// <summary>

@@ -71,13 +71,14 @@ namespace Miracle.Environment
         #region Public Method
 
         /// <summary>
-        /// Entries whose code already exists are skipped, even when the display name differs.
+        /// Entries whose code or display name already exists are skipped, so an entry is never
+        /// changed and no key is listed twice.
         /// </summary>
         public static void AddLanguages(Dictionary<string, string> languages)
         {
             foreach (var entry in languages)
             {
-                if (!Table.ContainsValue(entry.Value))
+                if (!Table.ContainsKey(entry.Key) && !Table.ContainsValue(entry.Value))
                 {
                     Table[entry.Key] = entry.Value;
                     LanguageKeys.Add(entry.Key);

@@ -57,7 +57,7 @@ namespace Miracle.Utils
         {
             try
             {
-                JsonDocument jsonDocument = JsonDocument.Parse(html.Substring(0, html.IndexOf(Brace2) + 1));
+                using JsonDocument jsonDocument = JsonDocument.Parse(html.Substring(0, html.IndexOf(Brace2) + 1));
                 JsonElement root = jsonDocument.RootElement;
                 JsonElement languages = root.GetProperty(JsonLanguageKey);
                 int arrayLen = languages.GetArrayLength();

@@ -203,16 +203,22 @@ namespace Miracle.ViewModels
 
             void InitializeRoutine()
             {
-                // Any exception from loading settings or building the checker is swallowed, so a
-                // failure here also means StartCheck never runs and no state polling starts.
+                // Any exception from loading settings or building the checker is swallowed; the
+                // state polling starts even when loading the settings fails, so the app does not
+                // stay in Initializing.
                 try
                 {
-                    LoadSettings();
-
-                    StateChecker.Builder builder = new();
-                    builder.SetDeviceControl(DeviceControl);
-                    var stateChecker = builder.Build();
-                    StartCheck(stateChecker);
+                    try
+                    {
+                        LoadSettings();
+                    }
+                    finally
+                    {
+                        StateChecker.Builder builder = new();
+                        builder.SetDeviceControl(DeviceControl);
+                        var stateChecker = builder.Build();
+                        StartCheck(stateChecker);
+                    }
                 }
                 catch (Exception e)
                 {
@@ -352,9 +358,9 @@ namespace Miracle.ViewModels
             stateCheckTask = Task.Run(StateCheckRoutine, cancel);
             MemoryManager.ResourceFree += () =>
             {
-                // Cancels only while the task is running; a finished or faulted task is left
-                // alone.
-                if (stateCheckTask.Status == TaskStatus.Running)
+                // Cancels until the task has ended; a finished or faulted task is left alone. The
+                // task of an async routine reports WaitingForActivation, never Running.
+                if (!stateCheckTask.IsCompleted)
                     cancelSource.Cancel();
             };
         }
@@ -367,7 +373,10 @@ namespace Miracle.ViewModels
             ConnectedCount = 0;
             WriteCount = 0;
             ReadCount = 0;
-            list.Clear();
+            lock (testLock)
+            {
+                list.Clear();
+            }
 
             DeviceControl.DeviceConnected += DeviceControl_DeviceConnected;
             DeviceControl.DeviceDisConnected += DeviceControl_DeviceDisConnected;

@@ -61,7 +61,12 @@ namespace Android.Bluetooth
         public ICollection<BluetoothDevice> BondedDevices =>
             IsEnabled ? Phone.Devices.Where(d => d.IsPaired).Select(d => new BluetoothDevice(d.Address)).ToList() : null;
 
-        public BluetoothLeScanner BluetoothLeScanner { get; } = new BluetoothLeScanner();
+        private readonly BluetoothLeScanner leScanner = new BluetoothLeScanner();
+
+        /// <summary>
+        /// As on Android, there is none while Bluetooth is off.
+        /// </summary>
+        public BluetoothLeScanner BluetoothLeScanner => IsEnabled ? leScanner : null;
 
         public BluetoothDevice GetRemoteDevice(string address) => new BluetoothDevice(address);
 
@@ -365,7 +370,10 @@ namespace Android.Bluetooth
             return true;
         }
 
-        public BluetoothGattService GetService(UUID uuid) => uuid.Equals(ServiceUuid) ? service : null;
+        /// <summary>
+        /// Only a scanner has its service; another LE device has none of it.
+        /// </summary>
+        public BluetoothGattService GetService(UUID uuid) => uuid.Equals(ServiceUuid) && device.Scanner?.MachineID != null ? service : null;
 
         public bool SetCharacteristicNotification(BluetoothGattCharacteristic characteristic, bool enable)
         {

@@ -280,9 +280,15 @@ namespace ALBETO.MK.Droid.Device.Bluetooth
                     // false during it. The callback runs whether the user accepted or declined the
                     // enable dialog.
                     IsInvoking = true;
-                    btEnableCallback?.Invoke();
-                    IsInvoking = false;
-                    btEnableCallback = null;
+                    try
+                    {
+                        btEnableCallback?.Invoke();
+                    }
+                    finally
+                    {
+                        IsInvoking = false;
+                        btEnableCallback = null;
+                    }
                 });
             }
         }
@@ -298,6 +304,10 @@ namespace ALBETO.MK.Droid.Device.Bluetooth
             {
                 if (disposing)
                 {
+                    if (currentActivity is IActivity activity)
+                    {
+                        activity.ActivityResult -= CurrentActivity_ActivityResult;
+                    }
                     if (adapter?.IsDiscovering ?? false)
                     {
                         adapter.CancelDiscovery();

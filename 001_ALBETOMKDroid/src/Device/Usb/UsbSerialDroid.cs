@@ -253,16 +253,25 @@ namespace ALBETO.MK.Droid.Device.Usb
                         }
                     }
                 }
-                if(isUpdating || !HasAllPermission()) {
-                    return;
+                // The check and the flag are taken together, so two resumes in quick succession
+                // do not start two scans.
+                lock(Devices) {
+                    if(isUpdating || !HasAllPermission()) {
+                        return;
+                    }
+                    else {
+                        isUpdating = true;
+                    }
                 }
-                else {
 
-                    // Enumerate must come before Update, which reads Count and paths from the
-                    // refreshed library list.
-                    isUpdating = true;
+                // Enumerate must come before Update, which reads Count and paths from the
+                // refreshed library list. The flag is cleared even if a scan throws, so later
+                // updates still run.
+                try {
                     Enumerate();
                     Update();
+                }
+                finally {
                     isUpdating = false;
                 }
             }
@@ -338,6 +347,8 @@ namespace ALBETO.MK.Droid.Device.Usb
                 catch(Exception) {
                     timer?.Stop();
                     timer?.Dispose();
+                    // The port opened for the exchange is closed, so a retry opens it afresh.
+                    driver.PL2303CloseDeviceByIndex(index);
                     throw;
                 }
             }
@@ -559,14 +570,20 @@ namespace ALBETO.MK.Droid.Device.Usb
                         }
                     }
                 }
-                if(isUpdating || !HasAllPermission()) {
-                    return;
+                lock(Devices) {
+                    if(isUpdating || !HasAllPermission()) {
+                        return;
+                    }
+                    else {
+                        isUpdating = true;
+                    }
                 }
-                else {
 
-                    isUpdating = true;
+                try {
                     Enumerate();
                     Update();
+                }
+                finally {
                     isUpdating = false;
                 }
             }
@@ -629,6 +646,8 @@ namespace ALBETO.MK.Droid.Device.Usb
                 catch(Exception) {
                     timer?.Stop();
                     timer?.Dispose();
+                    // The port opened for the exchange is closed, so a retry opens it afresh.
+                    driver.PL2303CloseDeviceByIndex(index);
                     throw;
                 }
             }
@@ -874,12 +893,17 @@ namespace ALBETO.MK.Droid.Device.Usb
         }
 
         /// <summary>
-        /// Disposes both drivers only once. The detach receiver is not unregistered here.
+        /// Disposes both drivers only once, after taking the detach receiver and the resume
+        /// handler off the activity, so neither reaches a released driver.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
             if(!disposedValue) {
                 if(disposing) {
+                    currentActivity.UnregisterReceiver(receiver);
+                    if(currentActivity is IActivity listener) {
+                        listener.Resumed -= Resume;
+                    }
                     hxdDriver?.Dispose();
                     gDriver?.Dispose();
                 }

@@ -80,7 +80,7 @@ namespace ALBETO.MK.Droid.Device.Bluetooth.LE
         private readonly StringBuilder readBuffer = new StringBuilder();
 
         private readonly Android.App.Activity currentActivity;
-        private readonly BluetoothLeScanner scanner;
+        private BluetoothLeScanner scanner;
         private readonly BluetoothManager manager;
 
         private BluetoothAdapter adapter;
@@ -90,6 +90,7 @@ namespace ALBETO.MK.Droid.Device.Bluetooth.LE
         private BluetoothGattCharacteristic writeCharacteristic;
         private BluetoothGattCharacteristic readCharacteristic;
         private string writeBuffer;
+        private bool notificationEnabled;
         private Action finishedCallback;
         private Dictionary<string, string> bondedDevices;
 
@@ -210,8 +211,8 @@ namespace ALBETO.MK.Droid.Device.Bluetooth.LE
 
         /// <summary>
         /// Blocks for up to 8 seconds until services are discovered and notifications are enabled;
-        /// if the link is not up afterwards it throws IOException, and only a successful connect is
-        /// remembered.
+        /// if the link is not up with notifications enabled afterwards it throws IOException, and
+        /// only a successful connect is remembered.
         /// </summary>
         public void Connect(BluetoothDevice device)
         {
@@ -223,19 +224,26 @@ namespace ALBETO.MK.Droid.Device.Bluetooth.LE
                 // early.
                 connectWaiter?.Reset();
                 readWaiter?.Reset();
+                notificationEnabled = false;
 
+                // A handle left from an earlier attempt is released before a new one replaces it.
+                gatt?.Close();
                 gatt = device.ConnectGatt(currentActivity, false, this, BluetoothTransports.Le);
 
-                // The wait result is ignored; success is judged by the live connection state, so a
-                // timeout still passes if the link came up.
+                // The wait result is ignored; success is judged by the live connection state and
+                // the notifications being enabled, so a timeout still passes if both are done.
                 connectWaiter?.WaitOne(8000);
 
-                if (IsConnected)
+                if (IsConnected && notificationEnabled)
                 {
                     UpdateBondedDevices(device.Name, device.Address);
                 }
                 else
                 {
+                    // A link without the scanner's service is closed, and a handle whose link never
+                    // came up is released.
+                    DisConnect();
+                    gatt?.Close();
                     throw new IOException();
                 }
             }
@@ -261,6 +269,8 @@ namespace ALBETO.MK.Droid.Device.Bluetooth.LE
 
         public void StartDiscovery(Action<IDevice> foundCallback, Action startedCallback = null, Action finishedCallback = null)
         {
+            // The adapter has no scanner while Bluetooth is off, so it is taken again once it is on.
+            scanner = adapter.BluetoothLeScanner;
             scanCallback.FoundCallback = foundCallback;
             this.finishedCallback = finishedCallback;
             scanner.StartScan(scanCallback);
@@ -315,18 +325,23 @@ namespace ALBETO.MK.Droid.Device.Bluetooth.LE
 
             // A disconnect also releases the wait but clears the buffer first, so it surfaces as
             // IOException.
-            if (IsConnected && readBuffer.Length > 0)
+            // Taken, cleared and reset under the lock that notifications append under, so none
+            // lands in between and is lost.
+            lock (readBuffer)
             {
-                string result = readBuffer.ToString();
+                if (IsConnected && readBuffer.Length > 0)
+                {
+                    string result = readBuffer.ToString();
 
-                readBuffer?.Clear();
-                readWaiter?.Reset();
+                    readBuffer?.Clear();
+                    readWaiter?.Reset();
 
-                return result;
-            }
-            else
-            {
-                throw new IOException();
+                    return result;
+                }
+                else
+                {
+                    throw new IOException();
+                }
             }
         }
 
@@ -367,8 +382,14 @@ namespace ALBETO.MK.Droid.Device.Bluetooth.LE
                 () =>
                 {
                     IsInvoking = true;
-                    invokeCallback?.Invoke();
-                    IsInvoking = false;
+                    try
+                    {
+                        invokeCallback?.Invoke();
+                    }
+                    finally
+                    {
+                        IsInvoking = false;
+                    }
                 }
             );
         }
@@ -386,8 +407,11 @@ namespace ALBETO.MK.Droid.Device.Bluetooth.LE
             if (characteristic.Uuid.Equals(readCharacteristic.Uuid))
             {
                 var buffer = Encoding.UTF8.GetString(readCharacteristic.GetValue());
-                readBuffer?.Append(buffer);
-                readWaiter?.Set();
+                lock (readBuffer)
+                {
+                    readBuffer?.Append(buffer);
+                    readWaiter?.Set();
+                }
             }
         }
 
@@ -428,8 +452,11 @@ namespace ALBETO.MK.Droid.Device.Bluetooth.LE
                 // Closing the handle on disconnect releases it; reconnecting creates a new one in
                 // Connect.
                 gatt?.Close();
-                readBuffer?.Clear();
-                readWaiter?.Set();
+                lock (readBuffer)
+                {
+                    readBuffer?.Clear();
+                    readWaiter?.Set();
+                }
                 disConnectWaiter?.Set();
             }
         }
@@ -465,8 +492,8 @@ namespace ALBETO.MK.Droid.Device.Bluetooth.LE
             }
             catch (Exception)
             {
-                // Any failure here releases Connect at once; Connect then decides by connection
-                // state alone.
+                // Any failure here (no service, characteristic or descriptor) releases Connect at
+                // once, with the notifications not enabled, so Connect fails.
                 connectWaiter?.Set();
                 return;
             }
@@ -475,6 +502,7 @@ namespace ALBETO.MK.Droid.Device.Bluetooth.LE
         public override void OnDescriptorWrite(BluetoothGatt gatt, BluetoothGattDescriptor descriptor, [GeneratedEnum] GattStatus status)
         {
             base.OnDescriptorWrite(gatt, descriptor, status);
+            notificationEnabled = status == GattStatus.Success;
             // Pause before releasing Connect, after the notification descriptor write completes.
             Task.Delay(200).Wait();
             connectWaiter?.Set();
