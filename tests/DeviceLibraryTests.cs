@@ -1,3 +1,5 @@
+using System;
+using System.Threading.Tasks;
 using ALBETO.MK.Device;
 using Xunit;
 
@@ -79,11 +81,11 @@ namespace Tests
         }
 
         [Fact]
-        public async System.Threading.Tasks.Task AFailedDisconnectDoesNotBlockTheNext()
+        public async Task AFailedDisconnectDoesNotBlockTheNext()
         {
             var control = new DeviceControl(null, null);
-            await Assert.ThrowsAsync<System.ArgumentOutOfRangeException>(control.DisConnectAsync);
-            await Assert.ThrowsAsync<System.ArgumentOutOfRangeException>(control.DisConnectAsync);
+            await Assert.ThrowsAsync<ArgumentOutOfRangeException>(control.DisConnectAsync);
+            await Assert.ThrowsAsync<ArgumentOutOfRangeException>(control.DisConnectAsync);
         }
     }
 }
